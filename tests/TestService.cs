@@ -1,0 +1,42 @@
+using MongoDB.Bson;
+using MongoStub;
+using ServiceByPassSIV4Local;
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Timers;
+
+// Every test moves the process's working folder, where Service1 reads config.json and keeps its watermarks.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Service1 started by its own OnStart, with a config.json that points at a database stand-in holding
+    /// the test's documents. Its timers are stopped at once, and a test fires each handler itself.
+    /// </summary>
+    public class TestService : Service1
+    {
+        public static readonly string Work = Path.Combine(Path.GetTempPath(), "siv-tests");
+
+        public TestService(string data)
+        {
+            Directory.CreateDirectory(Path.Combine(Work, "WELVAZA", "SIV", "resources"));
+            Environment.CurrentDirectory = Work;
+            Data = BsonDocument.Parse(data);
+            File.WriteAllText("WELVAZA/SIV/resources/config.json", "{\"mongoose\": {\"port\": " + new MongoServer(Data).Port + "}}");
+            OnStart(null);
+            foreach (var timer in typeof(Service1).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(Timer)))
+                ((Timer)timer.GetValue(this)).Stop();
+        }
+
+        /// <summary>The database's collections, which the test may change between handler runs.</summary>
+        public BsonDocument Data { get; }
+
+        public void Fire(string handler) =>
+            typeof(Service1).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { null, null });
+
+        public static string Unique() => Guid.NewGuid().ToString("N").Substring(0, 8);
+    }
+}
