@@ -5,7 +5,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Timers;
+using System.Threading;
 
 // Every test moves the process's working folder, where Service1 reads config.json and keeps its watermarks.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -27,8 +27,8 @@ namespace Tests
             Data = BsonDocument.Parse(data);
             File.WriteAllText("WELVAZA/SIV/resources/config.json", "{\"mongoose\": {\"port\": " + new MongoServer(Data).Port + "}}");
             OnStart(null);
-            foreach (var timer in typeof(Service1).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(Timer)))
-                ((Timer)timer.GetValue(this)).Stop();
+            foreach (var timer in typeof(Service1).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(System.Timers.Timer)))
+                ((System.Timers.Timer)timer.GetValue(this)).Stop();
         }
 
         /// <summary>The database's collections, which the test may change between handler runs.</summary>
@@ -36,6 +36,13 @@ namespace Tests
 
         public void Fire(string handler) =>
             typeof(Service1).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { null, null });
+
+        public static bool Eventually(Func<bool> condition, int seconds = 20)
+        {
+            for (var until = DateTime.Now.AddSeconds(seconds); !condition(); Thread.Sleep(100))
+                if (DateTime.Now > until) return false;
+            return true;
+        }
 
         public static string Unique() => Guid.NewGuid().ToString("N").Substring(0, 8);
     }

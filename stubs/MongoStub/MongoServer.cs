@@ -26,7 +26,7 @@ namespace MongoStub
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            new Thread(() => { while (true) { var client = listener.AcceptTcpClient(); new Thread(() => Serve(client)) { IsBackground = true }.Start(); } }) { IsBackground = true }.Start();
+            new Thread(() => { while (true) { var client = listener.AcceptTcpClient(); new Thread(() => { try { Serve(client); } catch (IOException) { } }) { IsBackground = true }.Start(); } }) { IsBackground = true }.Start();
         }
 
         public int Port { get; }
