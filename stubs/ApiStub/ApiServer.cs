@@ -25,7 +25,7 @@ namespace ApiStub
             foreach (string plan in plans) Devices[plan] = new Dictionary<string, JObject>();
             listener.Prefixes.Add("https://*:443/");
             listener.Start();
-            new Thread(() => { try { while (true) Handle(listener.GetContext()); } catch (Exception) { } }) { IsBackground = true }.Start();
+            new Thread(() => { while (listener.IsListening) try { Handle(listener.GetContext()); } catch (Exception) { } }) { IsBackground = true }.Start();
         }
 
         /// <summary>Serves the plans of a seed file (the database stand-in's) as known uuids.</summary>
