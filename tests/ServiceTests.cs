@@ -1,5 +1,4 @@
 using MongoDB.Bson;
-using MongoStub;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -14,9 +13,7 @@ namespace Tests
         public void MonoServiceStartsItFromTheWorkingFolderAndSigtermEndsIt()
         {
             string plan = TestService.Unique(), work = Path.Combine(TestService.Work, plan);
-            var database = new MongoServer(BsonDocument.Parse("{plans: [{id: '" + plan + "', updated_at: ISODate('2024-01-01')}]}"));
-            Directory.CreateDirectory(Path.Combine(work, "WELVAZA", "SIV", "resources"));
-            File.WriteAllText(Path.Combine(work, "WELVAZA", "SIV", "resources", "config.json"), "{\"mongoose\": {\"port\": " + database.Port + "}}");
+            TestService.Configure(work, BsonDocument.Parse("{plans: [{id: '" + plan + "', updated_at: ISODate('2024-01-01')}]}"));
             using (var broker = new Subscriber())
             {
                 var service = Process.Start(new ProcessStartInfo("mono-service",

@@ -22,10 +22,9 @@ namespace Tests
 
         public TestService(string data)
         {
-            Directory.CreateDirectory(Path.Combine(Work, "WELVAZA", "SIV", "resources"));
-            Environment.CurrentDirectory = Work;
             Data = BsonDocument.Parse(data);
-            File.WriteAllText("WELVAZA/SIV/resources/config.json", "{\"mongoose\": {\"port\": " + new MongoServer(Data).Port + "}}");
+            Configure(Work, Data);
+            Environment.CurrentDirectory = Work;
             OnStart(null);
             foreach (var timer in typeof(Service1).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(System.Timers.Timer)))
                 ((System.Timers.Timer)timer.GetValue(this)).Stop();
@@ -36,6 +35,13 @@ namespace Tests
 
         public void Fire(string handler) =>
             typeof(Service1).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(this, new object[] { null, null });
+
+        /// <summary>Starts a database stand-in with the documents and points the folder's config.json at it.</summary>
+        public static void Configure(string folder, BsonDocument data)
+        {
+            string resources = Directory.CreateDirectory(Path.Combine(folder, "WELVAZA", "SIV", "resources")).FullName;
+            File.WriteAllText(Path.Combine(resources, "config.json"), "{\"mongoose\": {\"port\": " + new MongoServer(data).Port + "}}");
+        }
 
         public static bool Eventually(Func<bool> condition, int seconds = 20)
         {
