@@ -12,7 +12,9 @@ namespace ServiceByPassSIV4Local.Utils
     {
         private string broker = "mqtt.broker.example";
         private int port = 8883; // 8883
-        private string clientId = Guid.NewGuid().ToString();
+        // A new id for every connection: two sends of one instance at once must not take over
+        // each other's session.
+        private string clientId => Guid.NewGuid().ToString();
         private string username = "service-account";
         private string password = "<MQTT_PASSWORD>";
 
