@@ -699,35 +699,45 @@ namespace ServiceByPassSIV4Local
         /// </summary>
         private static void RegistrarErro(Exception ex)
         {
-            // The comparison is against the exact localized message text, so a different UI
-            // culture would let these errors through.
-            if ("Cadeia de caracteres não foi reconhecida como DateTime válido." != ex.Message)
+            try
             {
-                // This has no try/catch, so an I/O error on logs.txt propagates to the caller.
-                string caminho = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs.txt");
-                List<string> linhas = new List<string>();
-
-                // Lê as linhas antigas (se houver)
-                if (File.Exists(caminho))
+                // logs.txt has other writers; a write that still fails is dropped rather than
+                // thrown out of the caller's catch block.
+                lock (MQTTBroker.logLock)
                 {
-                    linhas.AddRange(File.ReadAllLines(caminho));
+                    // The comparison is against the exact localized message text, so a different UI
+                    // culture would let these errors through.
+                    if ("Cadeia de caracteres não foi reconhecida como DateTime válido." != ex.Message)
+                    {
+                        string caminho = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs.txt");
+                        List<string> linhas = new List<string>();
+
+                        // Lê as linhas antigas (se houver)
+                        if (File.Exists(caminho))
+                        {
+                            linhas.AddRange(File.ReadAllLines(caminho));
+                        }
+
+                        // Adiciona a nova entrada
+                        linhas.Add($"{DateTime.Now}: {ex.Message}");
+                        linhas.Add($"{DateTime.Now}: {ex.StackTrace}");
+                        linhas.Add("--------------------------------------");
+
+                        // Se passou de 900, corta do início
+                        while (linhas.Count > 900)
+                        {
+                            // The file is kept at most 900 lines long by dropping the oldest lines after
+                            // the new entry is added.
+                            linhas.RemoveAt(0);
+                        }
+
+                        // Sobrescreve o arquivo com as linhas ajustadas
+                        File.WriteAllLines(caminho, linhas);
+                    }
                 }
-
-                // Adiciona a nova entrada
-                linhas.Add($"{DateTime.Now}: {ex.Message}");
-                linhas.Add($"{DateTime.Now}: {ex.StackTrace}");
-                linhas.Add("--------------------------------------");
-
-                // Se passou de 900, corta do início
-                while (linhas.Count > 900)
-                {
-                    // The file is kept at most 900 lines long by dropping the oldest lines after
-                    // the new entry is added.
-                    linhas.RemoveAt(0);
-                }
-
-                // Sobrescreve o arquivo com as linhas ajustadas
-                File.WriteAllLines(caminho, linhas);
+            }
+            catch (Exception)
+            {
             }
         }
 
@@ -824,29 +834,32 @@ namespace ServiceByPassSIV4Local
         {
             try
             {
-                string caminho = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs.txt");
-                List<string> linhas = new List<string>();
-
-                // Lê as linhas antigas (se houver)
-                if (File.Exists(caminho))
+                lock (MQTTBroker.logLock)
                 {
-                    linhas.AddRange(File.ReadAllLines(caminho));
+                    string caminho = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs.txt");
+                    List<string> linhas = new List<string>();
+
+                    // Lê as linhas antigas (se houver)
+                    if (File.Exists(caminho))
+                    {
+                        linhas.AddRange(File.ReadAllLines(caminho));
+                    }
+
+                    // Adiciona a nova entrada
+                    linhas.Add("--------------------------------------");
+                    linhas.Add($"{DateTime.Now}: {ex}");
+                    linhas.Add("--------------------------------------");
+
+
+                    // Se passou de 900, corta do início
+                    while (linhas.Count > 900)
+                    {
+                        linhas.RemoveAt(0);
+                    }
+
+                    // Sobrescreve o arquivo com as linhas ajustadas
+                    File.WriteAllLines(caminho, linhas);
                 }
-
-                // Adiciona a nova entrada
-                linhas.Add("--------------------------------------");
-                linhas.Add($"{DateTime.Now}: {ex}");
-                linhas.Add("--------------------------------------");
-
-
-                // Se passou de 900, corta do início
-                while (linhas.Count > 900)
-                {
-                    linhas.RemoveAt(0);
-                }
-
-                // Sobrescreve o arquivo com as linhas ajustadas
-                File.WriteAllLines(caminho, linhas);
             }
             catch (Exception e)
             {

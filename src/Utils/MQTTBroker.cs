@@ -18,6 +18,10 @@ namespace ServiceByPassSIV4Local.Utils
         private string username = "service-account";
         private string password = "<MQTT_PASSWORD>";
 
+        // Guards logs.txt, which Service1 writes too: each writer reads the whole file and writes
+        // it back.
+        internal static readonly object logLock = new object();
+
         /// <summary>
         /// async void means callers cannot await or observe failure; every exception must be caught
         /// here, or it would escape onto the thread pool.
@@ -69,37 +73,40 @@ namespace ServiceByPassSIV4Local.Utils
         {
             try
             {
-                // Errors carrying exactly this message text are never logged; any other wording,
-                // including other languages, still is.
-                if ("Cadeia de caracteres não foi reconhecida como DateTime válido." != ex.Message)
+                lock (logLock)
                 {
-                    // Criar o caminho completo para o arquivo de log
-                    string logFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs.txt");
-
-                    // Criar uma lista para armazenar o conteúdo existente do arquivo (limitado a 900 linhas)
-                    List<string> existingLogContent = new List<string>();
-                    if (File.Exists(logFilePath))
+                    // Errors carrying exactly this message text are never logged; any other wording,
+                    // including other languages, still is.
+                    if ("Cadeia de caracteres não foi reconhecida como DateTime válido." != ex.Message)
                     {
-                        // The whole file is read and rewritten on each error, so logging cost
-                        // grows with the file, up to the cap.
-                        existingLogContent.AddRange(File.ReadAllLines(logFilePath));
+                        // Criar o caminho completo para o arquivo de log
+                        string logFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs.txt");
+
+                        // Criar uma lista para armazenar o conteúdo existente do arquivo (limitado a 900 linhas)
+                        List<string> existingLogContent = new List<string>();
+                        if (File.Exists(logFilePath))
+                        {
+                            // The whole file is read and rewritten on each error, so logging cost
+                            // grows with the file, up to the cap.
+                            existingLogContent.AddRange(File.ReadAllLines(logFilePath));
+                        }
+
+                        // Adicionar registro de log ao final da lista
+                        existingLogContent.Add($"{DateTime.Now}: {ex.Message}");
+                        // Each error adds three lines, so 900 lines hold about 300 errors.
+                        existingLogContent.Add($"{DateTime.Now}: {ex.StackTrace}");
+                        existingLogContent.Add("--------------------------------------");
+
+                        // Garantir que a lista não exceda o número máximo de linhas (900)
+                        while (existingLogContent.Count > 900)
+                        {
+                            // Drops the oldest lines first, keeping only the newest 900.
+                            existingLogContent.RemoveAt(0);
+                        }
+
+                        // Escrever a lista de volta no arquivo
+                        File.WriteAllLines(logFilePath, existingLogContent);
                     }
-
-                    // Adicionar registro de log ao final da lista
-                    existingLogContent.Add($"{DateTime.Now}: {ex.Message}");
-                    // Each error adds three lines, so 900 lines hold about 300 errors.
-                    existingLogContent.Add($"{DateTime.Now}: {ex.StackTrace}");
-                    existingLogContent.Add("--------------------------------------");
-
-                    // Garantir que a lista não exceda o número máximo de linhas (900)
-                    while (existingLogContent.Count > 900)
-                    {
-                        // Drops the oldest lines first, keeping only the newest 900.
-                        existingLogContent.RemoveAt(0);
-                    }
-
-                    // Escrever a lista de volta no arquivo
-                    File.WriteAllLines(logFilePath, existingLogContent);
                 }
             }
             catch (Exception)
