@@ -525,8 +525,15 @@ namespace ServiceByPassSIV4Local
                     if (!json.Contains("deleted_at") && json["type"] != "sensor")
                     {
                         // A device without last_reading, full_volume or config.tank_type throws
-                        // here and aborts the rest of the loop via the catch below.
-                        getReadings(json["last_reading"].ToString(), json["full_volume"].ToInt32(), json["config"]["tank_type"].ToInt32());
+                        // here; that is logged and the loop goes on.
+                        try
+                        {
+                            getReadings(json["last_reading"].ToString(), json["full_volume"].ToInt32(), json["config"]["tank_type"].ToInt32());
+                        }
+                        catch (Exception ex)
+                        {
+                            RegistrarErro(ex);
+                        }
                         // A 1 s pause separates indicator lookups. The getReadings call itself is
                         // not awaited.
                         await Task.Delay(1000);
@@ -550,25 +557,32 @@ namespace ServiceByPassSIV4Local
         /// </summary>
         private async void sendSensor(BsonDocument json)
         {
-            SensorVazamento s = new SensorVazamento();
-            s.id_sn = json["serial_prefix"].ToString() + json["serial_number"].ToString();
-            s.st_online = 1;
-
-            if (json["status"].ToString() == "1")
+            try
             {
-                s.st_online = 0;
-            }
-            else if (json.Contains("last_reading"))
-            {
-                if (json["last_reading"].ToString() != "BsonNull")
-                    s.st_drywet = json["last_reading"]["dry"].ToString() == "true" ? 1 : 0;
+                SensorVazamento s = new SensorVazamento();
+                s.id_sn = json["serial_prefix"].ToString() + json["serial_number"].ToString();
+                s.st_online = 1;
 
-                else
+                if (json["status"].ToString() == "1")
+                {
                     s.st_online = 0;
-            }
+                }
+                else if (json.Contains("last_reading"))
+                {
+                    if (json["last_reading"].ToString() != "BsonNull")
+                        s.st_drywet = json["last_reading"]["dry"].ToString() == "true" ? 1 : 0;
 
-            MQTTBroker mQTT = new MQTTBroker();
-            mQTT.sendMessage("welvaza/siv/local/dado/" + json["serial_prefix"].ToString() + json["serial_number"].ToString(), JsonConvert.SerializeObject(s));
+                    else
+                        s.st_online = 0;
+                }
+
+                MQTTBroker mQTT = new MQTTBroker();
+                mQTT.sendMessage("welvaza/siv/local/dado/" + json["serial_prefix"].ToString() + json["serial_number"].ToString(), JsonConvert.SerializeObject(s));
+            }
+            catch (Exception ex)
+            {
+                RegistrarErro(ex);
+            }
         }
 
         /// <summary>

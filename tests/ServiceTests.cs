@@ -28,7 +28,7 @@ namespace Tests
         [Fact]
         public void AFailingDeviceIsLoggedKeepingTheNewest900EntriesAndTheOthersStillPublish()
         {
-            string s = TestService.Unique(), log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs.txt");
+            string s = TestService.Unique(), log = TestService.Log;
             File.WriteAllLines(log, Enumerable.Repeat("old", 1000));
             using (var broker = new Subscriber())
             {

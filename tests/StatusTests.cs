@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace Tests
@@ -50,9 +51,12 @@ namespace Tests
             string s = TestService.Unique();
             string Sensor(string n, string status, string lastReading, string deleted = "") =>
                 "{type: 'sensor', serial_prefix: 'SV', serial_number: '" + s + n + "', status: '" + status + "', last_reading: " + lastReading + deleted + "}";
+            File.Delete(TestService.Log);
             using (var broker = new Subscriber())
             {
-                new TestService("{devices: [" + Sensor("x", "0", "{dry: true}", ", deleted_at: ISODate('2024-01-01')") + "," + Sensor("a", "0", "{dry: true}") + "," +
+                // The first one, with no status, is logged and the others still publish.
+                new TestService("{devices: [{type: 'sensor', serial_prefix: 'SV', serial_number: '" + s + "n'}," +
+                    Sensor("x", "0", "{dry: true}", ", deleted_at: ISODate('2024-01-01')") + "," + Sensor("a", "0", "{dry: true}") + "," +
                     Sensor("b", "0", "{dry: false}") + "," + Sensor("c", "1", "{dry: true}") + "," + Sensor("d", "0", "null") + "]}").Fire("refresh");
                 string Status(string n, int seconds = 20) => broker.Wait("welvaza/siv/local/dado/SV" + s + n, seconds);
                 Assert.Equal("{\"id_sn\":\"SV" + s + "a\",\"st_online\":1,\"st_drywet\":1}", Status("a"));
@@ -60,6 +64,7 @@ namespace Tests
                 Assert.Equal("{\"id_sn\":\"SV" + s + "c\",\"st_online\":0,\"st_drywet\":0}", Status("c"));
                 Assert.Equal("{\"id_sn\":\"SV" + s + "d\",\"st_online\":0,\"st_drywet\":0}", Status("d"));
                 Assert.Null(Status("x", 2));
+                Assert.Contains(File.ReadAllLines(TestService.Log), line => line.EndsWith("Element 'status' not found."));
             }
         }
     }

@@ -20,6 +20,9 @@ namespace Tests
     {
         public static readonly string Work = Path.Combine(Path.GetTempPath(), "siv-tests");
 
+        /// <summary>The error log, beside the executable: here the tests' folder.</summary>
+        public static readonly string Log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs.txt");
+
         public TestService(string data)
         {
             Data = BsonDocument.Parse(data);
