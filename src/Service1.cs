@@ -135,7 +135,16 @@ namespace ServiceByPassSIV4Local
         /// </summary>
         private async void syncMqtt(object sender, EventArgs e)
         {
-            string _id = await getPlansId();
+            string _id = "";
+            try
+            {
+                _id = await getPlansId();
+            }
+            catch (Exception ex)
+            {
+                RegistrarErro(ex);
+                return;
+            }
 
             try
             {
@@ -180,11 +189,26 @@ namespace ServiceByPassSIV4Local
 
         /// <summary>
         /// This forwards changed "sensor" devices to the API, or to the broker when the POST
-        /// throws. The last handled "updated_at" is persisted as the watermark for the next run.
+        /// throws. The newest "updated_at" sent is persisted as the watermark for the next run.
         /// </summary>
         private async void syncDevicesSensor(object sender, EventArgs e)
         {
-            string _id = await getPlansId();
+            // A tick that comes while the previous run still goes (500 ms per device) returns at once.
+            if (!_syncDevicesSensor)
+                return;
+            _syncDevicesSensor = false;
+
+            string _id = "";
+            try
+            {
+                _id = await getPlansId();
+            }
+            catch (Exception ex)
+            {
+                RegistrarErro(ex);
+                _syncDevicesSensor = true;
+                return;
+            }
 
             List<string> jaFoi = new List<string>();
 
@@ -234,6 +258,11 @@ namespace ServiceByPassSIV4Local
             // Documents are ordered by created_at, newest first.
             var documents = await devices.Find(filter).Sort(sort).ToListAsync();
 
+            // The watermark becomes the newest "updated_at" sent, kept older than every device left
+            // unsent, so that those are sent again on the next run.
+            List<BsonValue> enviados = new List<BsonValue>();
+            BsonValue pendente = BsonMaxKey.Value;
+
             foreach (BsonDocument json in documents.ToArray())
             {
                 // Each device is spaced by 500 ms to limit the request rate to the API.
@@ -280,11 +309,15 @@ namespace ServiceByPassSIV4Local
                         string responseBody = await response.Content.ReadAsStringAsync();
 
 
-                        // The watermark advances only on an exact 200. Other statuses leave it
-                        // unchanged without using the broker fallback.
+                        // Only an exact 200 counts as sent. Other statuses leave the device to the
+                        // next run without using the broker fallback.
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
-                            device_sync = json["updated_at"].ToString();
+                            enviados.Add(json["updated_at"]);
+                        }
+                        else if (json["updated_at"] < pendente)
+                        {
+                            pendente = json["updated_at"];
                         }
                     }
                     catch (Exception ex)
@@ -301,12 +334,13 @@ namespace ServiceByPassSIV4Local
                         {
                             MQTTBroker mQTT = new MQTTBroker();
                             mQTT.sendMessage("welvaza/siv/local/cadastros/" + _id, JsonConvert.SerializeObject(values));
-                            device_sync = json["updated_at"].ToString();
+                            enviados.Add(json["updated_at"]);
                         }
                         catch (Exception ex)
                         {
-                            // If the broker also fails, the loop stops. The watermark saved below
-                            // then reflects only the devices handled before this point.
+                            // If the broker also fails, the loop stops and the watermark stays where
+                            // it was, so the devices not handled yet are not skipped.
+                            pendente = BsonMinKey.Value;
                             break;
                         }
 
@@ -316,7 +350,12 @@ namespace ServiceByPassSIV4Local
             }
 
             //Atualiza a data de sincronizacao dos dados
+            if (enviados.Any(t => t < pendente))
+            {
+                device_sync = enviados.Where(t => t < pendente).Max().ToString();
+            }
             SaveData("syncDevicesSensorV", device_sync.ToString());
+            _syncDevicesSensor = true;
         }
 
         /// <summary>
@@ -325,6 +364,10 @@ namespace ServiceByPassSIV4Local
         /// </summary>
         private async void syncDevicesIndicador(object sender, EventArgs e)
         {
+            if (!_syncDevicesIndicador)
+                return;
+            _syncDevicesIndicador = false;
+
             string _id = "";
             try
             {
@@ -333,6 +376,7 @@ namespace ServiceByPassSIV4Local
             catch (Exception ex)
             {
                 RegistrarErro(ex);
+                _syncDevicesIndicador = true;
                 return;
             }
 
@@ -376,6 +420,9 @@ namespace ServiceByPassSIV4Local
             var filter = Builders<BsonDocument>.Filter.And(filterTime,filterType);
             var documents = await devices.Find(filter).Sort(sort).ToListAsync();
 
+            List<BsonValue> enviados = new List<BsonValue>();
+            BsonValue pendente = BsonMaxKey.Value;
+
             foreach (BsonDocument json in documents.ToArray())
             {
                 await Task.Delay(500);
@@ -418,7 +465,11 @@ namespace ServiceByPassSIV4Local
 
                         if (response.StatusCode == HttpStatusCode.OK)
                         {
-                            device_sync = json["updated_at"].ToString();
+                            enviados.Add(json["updated_at"]);
+                        }
+                        else if (json["updated_at"] < pendente)
+                        {
+                            pendente = json["updated_at"];
                         }
                     }
                     catch (Exception ex)
@@ -433,12 +484,13 @@ namespace ServiceByPassSIV4Local
                         {
                             MQTTBroker mQTT = new MQTTBroker();
                             mQTT.sendMessage("welvaza/siv/local/cadastros/" + _id, JsonConvert.SerializeObject(values));
-                            device_sync = json["updated_at"].ToString();
+                            enviados.Add(json["updated_at"]);
                         }
                         catch (Exception ex)
                         {
-                            // If the broker also fails, the loop stops and the watermark reached
-                            // so far is saved.
+                            // If the broker also fails, the loop stops and the watermark stays where
+                            // it was.
+                            pendente = BsonMinKey.Value;
                             break;
                         }
 
@@ -448,7 +500,12 @@ namespace ServiceByPassSIV4Local
             }
 
             //Atualiza a data de sincronizacao dos dados
+            if (enviados.Any(t => t < pendente))
+            {
+                device_sync = enviados.Where(t => t < pendente).Max().ToString();
+            }
             SaveData("syncDevicesIndicadorV", device_sync.ToString());
+            _syncDevicesIndicador = true;
         }
 
         /// <summary>
