@@ -17,7 +17,7 @@ namespace Tests
             using (var broker = new Subscriber())
             {
                 var service = Process.Start(new ProcessStartInfo("mono-service",
-                    "--no-daemon -d:" + work + " -l:" + work + "/lock " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceByPassSIV4Local.exe")) { UseShellExecute = false });
+                    "--no-daemon -d:" + work + " -l:" + work + "/lock " + Path.Combine(Path.GetDirectoryName(typeof(ServiceTests).Assembly.Location), "ServiceByPassSIV4Local.exe")) { UseShellExecute = false });
                 // With no API, the check that OnStart runs at once publishes the aviso.
                 Assert.Equal("{\"version\":\"1-1\"}", broker.Wait("welvaza/siv/local/aviso/" + plan));
                 Process.Start("kill", "-TERM " + service.Id).WaitForExit();

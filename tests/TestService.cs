@@ -20,7 +20,7 @@ namespace Tests
     {
         public static readonly string Work = Path.Combine(Path.GetTempPath(), "siv-tests");
 
-        /// <summary>The error log, beside the executable: here the tests' folder.</summary>
+        /// <summary>The error log, in the AppDomain's base folder: here the test host's folder.</summary>
         public static readonly string Log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs.txt");
 
         public TestService(string data)
