@@ -20,9 +20,9 @@ namespace ServiceByPassSIV4Local
     public partial class Service1 : ServiceBase
     {
         private System.Timers.Timer syncLeituras;
-        private System.Timers.Timer syncDispositivos;
-        private System.Timers.Timer syncDispositivosi;
-        private System.Timers.Timer syncDispositivoss;
+        private System.Timers.Timer syncConexao;
+        private System.Timers.Timer syncDispositivosIndicador;
+        private System.Timers.Timer syncDispositivosSensor;
         private MongoClient mongoClient;
         private IMongoDatabase database;
         private IMongoCollection<BsonDocument> devices;
@@ -98,28 +98,28 @@ namespace ServiceByPassSIV4Local
 
             // Volume (indicator) devices changed since the last watermark are forwarded every 30
             // s.
-            syncDispositivosi = new System.Timers.Timer();
-            syncDispositivosi.Interval = 30000;
-            syncDispositivosi.Elapsed += new ElapsedEventHandler(syncDevicesIndicador);
-            syncDispositivosi.AutoReset = true;
-            syncDispositivosi.Start();
+            syncDispositivosIndicador = new System.Timers.Timer();
+            syncDispositivosIndicador.Interval = 30000;
+            syncDispositivosIndicador.Elapsed += new ElapsedEventHandler(syncDevicesIndicador);
+            syncDispositivosIndicador.AutoReset = true;
+            syncDispositivosIndicador.Start();
 
             // Sensor devices changed since the last watermark are forwarded every 60 s.
-            syncDispositivoss = new System.Timers.Timer();
-            syncDispositivoss.Interval = 60000;
-            syncDispositivoss.Elapsed += new ElapsedEventHandler(syncDevicesSensor);
-            syncDispositivoss.AutoReset = true;
-            syncDispositivoss.Start();
+            syncDispositivosSensor = new System.Timers.Timer();
+            syncDispositivosSensor.Interval = 60000;
+            syncDispositivosSensor.Elapsed += new ElapsedEventHandler(syncDevicesSensor);
+            syncDispositivosSensor.AutoReset = true;
+            syncDispositivosSensor.Start();
 
             // The API connectivity check runs once at start, then every 5 minutes on the timer
             // below.
             syncMqtt(null, null);
 
-            syncDispositivos = new System.Timers.Timer();
-            syncDispositivos.Interval = 300000;
-            syncDispositivos.Elapsed += new ElapsedEventHandler(syncMqtt);
-            syncDispositivos.AutoReset = true;
-            syncDispositivos.Start();
+            syncConexao = new System.Timers.Timer();
+            syncConexao.Interval = 300000;
+            syncConexao.Elapsed += new ElapsedEventHandler(syncMqtt);
+            syncConexao.AutoReset = true;
+            syncConexao.Start();
 
         }
 
