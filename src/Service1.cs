@@ -253,8 +253,8 @@ namespace ServiceByPassSIV4Local
                 filterTime = Builders<BsonDocument>.Filter.Gt("updated_at", DateTimeOffset.Parse("1970-02-05T14:07:03.608Z", null, System.Globalization.DateTimeStyles.AssumeUniversal).UtcDateTime);
             }
 
-            var filter0 = Builders<BsonDocument>.Filter.Eq<string>("type", "sensor"); ;
-            var filter = Builders<BsonDocument>.Filter.And(filterTime, filter0);
+            var filterType = Builders<BsonDocument>.Filter.Eq<string>("type", "sensor");
+            var filter = Builders<BsonDocument>.Filter.And(filterTime, filterType);
             // Documents are ordered by created_at, newest first.
             var documents = await devices.Find(filter).Sort(sort).ToListAsync();
 
@@ -300,7 +300,7 @@ namespace ServiceByPassSIV4Local
                     var content = new FormUrlEncodedContent(values);
 
                     // Send some data
-                    bool consegiu = true;
+                    bool conseguiu = true;
 
                     try
                     {
@@ -322,12 +322,12 @@ namespace ServiceByPassSIV4Local
                     }
                     catch (Exception ex)
                     {
-                        consegiu = false;
+                        conseguiu = false;
                     }
 
                     // The broker fallback runs only when the HTTP call itself threw, for example
                     // on a network or proxy failure.
-                    if (!consegiu)
+                    if (!conseguiu)
                     {
                         //Mqtt
                         try
@@ -454,7 +454,7 @@ namespace ServiceByPassSIV4Local
                     var content = new FormUrlEncodedContent(values);
 
                     // Send some data
-                    bool consegiu = true;
+                    bool conseguiu = true;
 
                     try
                     {
@@ -474,10 +474,10 @@ namespace ServiceByPassSIV4Local
                     }
                     catch (Exception ex)
                     {
-                        consegiu = false;
+                        conseguiu = false;
                     }
 
-                    if (!consegiu)
+                    if (!conseguiu)
                     {
                         //Mqtt
                         try
