@@ -816,7 +816,7 @@ namespace ServiceByPassSIV4Local
         /// This is a more detailed variant that also records inner exception, source, HResult and
         /// target method. Its own failures are swallowed.
         /// </summary>
-        private static void RegistrarErro1(Exception ex)
+        private static void RegistrarErroDetalhado(Exception ex)
         {
             try
             {
@@ -864,7 +864,7 @@ namespace ServiceByPassSIV4Local
         /// This logs an HTTP status and the content object's string form, not the response body
         /// text.
         /// </summary>
-        private static void RegistrarLog(HttpResponseMessage ex)
+        private static void RegistrarLog(HttpResponseMessage response)
         {
             try
             {
@@ -878,8 +878,8 @@ namespace ServiceByPassSIV4Local
                 }
 
                 // Adiciona a nova entrada
-                linhas.Add($"{DateTime.Now}: {ex.StatusCode}");
-                linhas.Add($"{DateTime.Now}: {ex.Content}");
+                linhas.Add($"{DateTime.Now}: {response.StatusCode}");
+                linhas.Add($"{DateTime.Now}: {response.Content}");
                 linhas.Add("--------------------------------------");
 
                 // Se passou de 900, corta do início
@@ -901,7 +901,7 @@ namespace ServiceByPassSIV4Local
         /// <summary>
         /// This logs a plain message between separator lines, with the same 900-line cap.
         /// </summary>
-        private static void RegistrarLogs(string ex)
+        private static void RegistrarLogs(string mensagem)
         {
             try
             {
@@ -918,7 +918,7 @@ namespace ServiceByPassSIV4Local
 
                     // Adiciona a nova entrada
                     linhas.Add("--------------------------------------");
-                    linhas.Add($"{DateTime.Now}: {ex}");
+                    linhas.Add($"{DateTime.Now}: {mensagem}");
                     linhas.Add("--------------------------------------");
 
 
