@@ -177,7 +177,7 @@ namespace ServiceByPassSIV4Local
             var documents = await plans.Find(new BsonDocument()).Sort(sort).ToListAsync();
             string _id = "";
 
-            foreach (BsonDocument json in documents.ToArray())
+            foreach (BsonDocument json in documents)
             {
                 _id = json["id"].ToString();
 
@@ -263,7 +263,7 @@ namespace ServiceByPassSIV4Local
             List<BsonValue> enviados = new List<BsonValue>();
             BsonValue pendente = BsonMaxKey.Value;
 
-            foreach (BsonDocument json in documents.ToArray())
+            foreach (BsonDocument json in documents)
             {
                 // Each device is spaced by 500 ms to limit the request rate to the API.
                 await Task.Delay(500);
@@ -281,7 +281,7 @@ namespace ServiceByPassSIV4Local
                     {
                         // Every field, including nested documents, is flattened to its string form
                         // before being serialized as the "data" form field.
-                        parameters[element.Name.ToString()] = (object)element.Value.ToString();
+                        parameters[element.Name] = element.Value.ToString();
 
                     }
 
@@ -306,7 +306,7 @@ namespace ServiceByPassSIV4Local
                     {
                         HttpClient httpClient = new HttpClient(handler);
                         HttpResponseMessage response = await httpClient.PostAsync(p38 + "api/v1/dispositivo/legado/device", content);
-                        string responseBody = await response.Content.ReadAsStringAsync();
+                        await response.Content.ReadAsStringAsync();
 
 
                         // Only an exact 200 counts as sent. Other statuses leave the device to the
@@ -354,7 +354,7 @@ namespace ServiceByPassSIV4Local
             {
                 device_sync = enviados.Where(t => t < pendente).Max().ToString();
             }
-            SaveData("syncDevicesSensorV", device_sync.ToString());
+            SaveData("syncDevicesSensorV", device_sync);
             _syncDevicesSensor = true;
         }
 
@@ -405,7 +405,7 @@ namespace ServiceByPassSIV4Local
             try
             {
                 // The watermark being applied is logged on every run.
-                RegistrarLogs(device_sync.ToString());
+                RegistrarLogs(device_sync);
                 filterTime = Builders<BsonDocument>.Filter.Gt("updated_at", DateTimeOffset.Parse(device_sync, null, System.Globalization.DateTimeStyles.AssumeUniversal).UtcDateTime);
             }
             catch (Exception ex)
@@ -423,7 +423,7 @@ namespace ServiceByPassSIV4Local
             List<BsonValue> enviados = new List<BsonValue>();
             BsonValue pendente = BsonMaxKey.Value;
 
-            foreach (BsonDocument json in documents.ToArray())
+            foreach (BsonDocument json in documents)
             {
                 await Task.Delay(500);
 
@@ -438,7 +438,7 @@ namespace ServiceByPassSIV4Local
                     foreach (var element in json.Elements)
 
                     {
-                        parameters[element.Name.ToString()] = (object)element.Value.ToString();
+                        parameters[element.Name] = element.Value.ToString();
 
                     }
 
@@ -460,7 +460,7 @@ namespace ServiceByPassSIV4Local
                     {
                         HttpClient httpClient = new HttpClient(handler);
                         HttpResponseMessage response = await httpClient.PostAsync(p38 + "api/v1/dispositivo/legado/device", content);
-                        string responseBody = await response.Content.ReadAsStringAsync();
+                        await response.Content.ReadAsStringAsync();
 
 
                         if (response.StatusCode == HttpStatusCode.OK)
@@ -504,7 +504,7 @@ namespace ServiceByPassSIV4Local
             {
                 device_sync = enviados.Where(t => t < pendente).Max().ToString();
             }
-            SaveData("syncDevicesIndicadorV", device_sync.ToString());
+            SaveData("syncDevicesIndicadorV", device_sync);
             _syncDevicesIndicador = true;
         }
 
@@ -532,7 +532,7 @@ namespace ServiceByPassSIV4Local
                 var documents = await barriers.Find(x => true).Sort(sort).ToListAsync();
                 VLink vL = new VLink();
 
-                foreach (BsonDocument json in documents.ToArray())
+                foreach (BsonDocument json in documents)
                 {
                     // Only the first document is used, which is the newest given the sort. With no
                     // barriers, vlink keeps its previous value, or stays null and the error is
@@ -558,7 +558,7 @@ namespace ServiceByPassSIV4Local
                     vL.bus_i = 0;
                 vL.st_legado = int.Parse(vlink["status"].ToString());
                 MQTTBroker mQTT = new MQTTBroker();
-                mQTT.sendMessage("welvaza/siv/local/vlink/" + _id.ToString(), JsonConvert.SerializeObject(vL));
+                mQTT.sendMessage("welvaza/siv/local/vlink/" + _id, JsonConvert.SerializeObject(vL));
             }
             catch (Exception ex)
             {
@@ -577,7 +577,7 @@ namespace ServiceByPassSIV4Local
                 var documents = await devices.Find(x => true).ToListAsync();
                 ativos = documents;
 
-                foreach (BsonDocument json in ativos.ToArray())
+                foreach (BsonDocument json in ativos)
                 {
                     if (!json.Contains("deleted_at") && json["type"] != "sensor")
                     {
